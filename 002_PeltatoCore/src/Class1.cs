@@ -1,0 +1,5 @@
+namespace Peltato.Core;
+
+public class Class1
+{
+}
