@@ -17,8 +17,12 @@ public static class BackendConfig
         return $"{CheckoutUrl}?checkout%5Bemail%5D={encoded}";
     }
 
-    public static readonly Uri TranscribeUrl = new("https://api.dictation-service.example/v1/transcribe");
-    public static readonly Uri AssistUrl     = new("https://api.dictation-service.example/v1/assist");
-    public static readonly Uri ExportUrl     = new("https://api.dictation-service.example/v1/me/export");
-    public static readonly Uri EventsUrl     = new("https://api.dictation-service.example/v1/events");
+    /// <summary>The dictation worker's base address; the setting <c>PELTATO_API_URL</c> points it elsewhere.</summary>
+    private static readonly Uri ApiBase =
+        new(Environment.GetEnvironmentVariable("PELTATO_API_URL") ?? "https://api.dictation-service.example");
+
+    public static readonly Uri TranscribeUrl = new(ApiBase, "/v1/transcribe");
+    public static readonly Uri AssistUrl     = new(ApiBase, "/v1/assist");
+    public static readonly Uri ExportUrl     = new(ApiBase, "/v1/me/export");
+    public static readonly Uri EventsUrl     = new(ApiBase, "/v1/events");
 }

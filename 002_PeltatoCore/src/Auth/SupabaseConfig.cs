@@ -5,6 +5,7 @@ public static class SupabaseConfig
     public const string PublishableKey =
         "YOUR_SUPABASE_PUBLISHABLE_KEY";
 
+    /// <summary>The project's address; the setting <c>PELTATO_SUPABASE_URL</c> points it elsewhere.</summary>
     public static readonly Uri ProjectUrl =
-        new("https://your-project.example");
+        new(Environment.GetEnvironmentVariable("PELTATO_SUPABASE_URL") ?? "https://your-project.example");
 }

@@ -77,7 +77,7 @@ public sealed class CommandStore : IDisposable
             "/rest/v1/commands?select=id,name,prompt,letter&order=sort_order.asc");
         using var req = new HttpRequestMessage(HttpMethod.Get, url);
         req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", jwt);
-        req.Headers.TryAddWithoutValidation("apikey", SupabaseConfig.AnonKey);
+        req.Headers.TryAddWithoutValidation("apikey", SupabaseConfig.PublishableKey);
 
         using var res = await _http.SendAsync(req, ct).ConfigureAwait(false);
         var body = await res.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
@@ -193,7 +193,7 @@ public sealed class CommandStore : IDisposable
         {
             Headers = { Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", jwt) }
         };
-        req.Headers.TryAddWithoutValidation("apikey", SupabaseConfig.AnonKey);
+        req.Headers.TryAddWithoutValidation("apikey", SupabaseConfig.PublishableKey);
         return req;
     }
 

@@ -48,11 +48,11 @@ public sealed class RealtimeClient : IAsyncDisposable
         // Derive the websocket URL from the Supabase project host so it always
         // matches `SupabaseConfig.ProjectUrl` — a hardcoded ref here would
         // silently point at a different tenant if we ever change projects.
-        // Realtime lives at /realtime/v1/websocket on the same host.
-        var host = SupabaseConfig.ProjectUrl.Host;
+        // Realtime lives at /realtime/v1/websocket on the same host and port, ws for http.
+        var host = SupabaseConfig.ProjectUrl.Authority;
         _wsUrl = new Uri(
-            $"wss://{host}/realtime/v1/websocket" +
-            $"?apikey={SupabaseConfig.AnonKey}&vsn=1.0.0");
+            $"{(SupabaseConfig.ProjectUrl.Scheme == "http" ? "ws" : "wss")}://{host}/realtime/v1/websocket" +
+            $"?apikey={SupabaseConfig.PublishableKey}&vsn=1.0.0");
         _jwtProvider = jwtProvider;
     }
 
