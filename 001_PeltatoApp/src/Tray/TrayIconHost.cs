@@ -8,7 +8,8 @@
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
+using H.NotifyIcon.Core;
 
 namespace Peltato.App.Tray;
 
@@ -51,17 +52,20 @@ public sealed class TrayIconHost : IDisposable
             IconSource = MakeCircularIcon("pack://application:,,,/Resources/peltato.png", 32),
             ToolTipText = "Peltato",
             TrayPopup = _popup,
-            // Hardcodet's own activation opens the popup on double-click; a single left-click
+            // The icon's own activation opens the popup on double-click; a single left-click
             // is handled explicitly below.
             PopupActivation = PopupActivationMode.DoubleClick,
         };
+        // A TaskbarIcon made in code (not placed in XAML) only appears once forced; false keeps the
+        // process out of Efficiency Mode, which would slow the hotkey and the HUD.
+        _icon.ForceCreate(false);
 
         // onPopupOpening runs before ShowTrayPopup, so whatever the callback changes is already in
         // place when the popup appears.
         _icon.TrayLeftMouseDown += (_, _) =>
         {
             onPopupOpening();
-            _icon.ShowTrayPopup();
+            _icon.ShowTrayPopup(CursorPosition());
         };
         // Some clicks surface the popup through the native TrayPopupOpen path rather than our
         // explicit ShowTrayPopup call — cover that too so the opening callback fires regardless
@@ -72,8 +76,13 @@ public sealed class TrayIconHost : IDisposable
     public void ShowBalloon(string title, string message)
     {
         // Every balloon uses the Info icon, whatever the message.
-        _icon.ShowBalloonTip(title, message, BalloonIcon.Info);
+        _icon.ShowNotification(title, message, NotificationIcon.Info);
     }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool GetCursorPos(out System.Drawing.Point point);
+
+    private static System.Drawing.Point CursorPosition() => GetCursorPos(out var point) ? point : default;
 
     /// <summary>
     /// Disposing the TaskbarIcon removes it from the notification area.
