@@ -58,7 +58,7 @@ public sealed class TrayIconHost : IDisposable
         };
         // A TaskbarIcon made in code (not placed in XAML) only appears once forced; false keeps the
         // process out of Efficiency Mode, which would slow the hotkey and the HUD.
-        _icon.ForceCreate(false);
+        _icon.ForceCreate(enablesEfficiencyMode: false);
 
         // onPopupOpening runs before ShowTrayPopup, so whatever the callback changes is already in
         // place when the popup appears.
