@@ -90,7 +90,7 @@ public sealed class App : Application
         _state.Save();
 
         if (_auth.HasSession) _ = ShowAccountAsync();
-        else SignOut();
+        else ShowSignedOut();
     }
 
     private void OpenSettings()
@@ -135,12 +135,19 @@ public sealed class App : Application
         catch (Exception ex)
         {
             PeltatoLog.Log.Warning(ex, "could not load the account");
+            // A refused refresh token has been forgotten by now.
+            if (!_auth.HasSession) ShowSignedOut();
         }
     }
 
     private void SignOut()
     {
         _auth.SignOut();
+        ShowSignedOut();
+    }
+
+    private void ShowSignedOut()
+    {
         _tray.Email = "Not signed in";
         _tray.SubscriptionLine = "Sign in from Settings";
         _tray.SubscriptionGlyph = "";
