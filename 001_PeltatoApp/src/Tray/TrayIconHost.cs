@@ -49,7 +49,9 @@ public sealed class TrayIconHost : IDisposable
         // icon.
         _icon = new TaskbarIcon
         {
-            IconSource = MakeCircularIcon("pack://application:,,,/Resources/peltato.png", 32),
+            // H.NotifyIcon turns an IconSource into an icon only from a URI, so the rendered circle is
+            // handed over as a ready Icon instead.
+            Icon = ToIcon(MakeCircularIcon("pack://application:,,,/Resources/peltato.png", 32)),
             ToolTipText = "Peltato",
             TrayPopup = _popup,
             // The icon's own activation opens the popup on double-click; a single left-click
@@ -88,6 +90,17 @@ public sealed class TrayIconHost : IDisposable
     /// Disposing the TaskbarIcon removes it from the notification area.
     /// </summary>
     public void Dispose() => _icon.Dispose();
+
+    // PNG-encodes the rendered bitmap and loads it back as a System.Drawing icon.
+    private static System.Drawing.Icon ToIcon(ImageSource image)
+    {
+        var encoder = new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create((BitmapSource)image));
+        using var stream = new System.IO.MemoryStream();
+        encoder.Save(stream);
+        using var bitmap = new System.Drawing.Bitmap(stream);
+        return System.Drawing.Icon.FromHandle(bitmap.GetHicon());
+    }
 
     // Renders the source PNG into a square bitmap of the given size, clipped to a circle.
     private static ImageSource MakeCircularIcon(string baseUri, int size)
