@@ -403,6 +403,7 @@ public sealed class DictationPipeline : IDisposable
         {
             Log($"audio too short ({wav.Length} bytes) — skipping transcribe");
             _hud.HideOverlay();
+            _onDictationStateChanged("Hold Ctrl + Win to dictate");
             ReportDictation(evt, success: false, error: "empty");
             return;
         }
@@ -473,7 +474,10 @@ public sealed class DictationPipeline : IDisposable
             // Empty result — nothing to paste. Skip the assist call entirely;
             // there's no text to wrap a command around.
             if (_activeDictationID == myDictationID)
+            {
                 _hud.HideOverlay();
+                _onDictationStateChanged("Hold Ctrl + Win to dictate");
+            }
             ReportDictation(evt, success: false, error: "empty_transcript");
             return;
         }
