@@ -152,6 +152,7 @@ public sealed class App : Application
         _tray.SubscriptionLine = "Sign in from Settings";
         _tray.SubscriptionGlyph = "";
         _ = _realtime.UnsubscribeAllAsync();
+        _settings?.ShowAccount();
     }
 
     /// <summary>Fetches the subscription state into the tray's line; skipped while signed out.</summary>

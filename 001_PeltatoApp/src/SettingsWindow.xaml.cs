@@ -37,7 +37,7 @@ public partial class SettingsWindow : Window
 
     private void OnCommandsChanged() => Dispatcher.BeginInvoke(ShowCommands);
 
-    private void ShowAccount()
+    internal void ShowAccount()
     {
         var signedIn = _auth.HasSession;
         SignedOutPanel.Visibility = signedIn ? Visibility.Collapsed : Visibility.Visible;
