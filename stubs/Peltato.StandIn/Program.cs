@@ -168,7 +168,7 @@ app.MapPost("/v1/transcribe", async (HttpContext ctx) =>
     await ctx.Request.Body.CopyToAsync(ms);
     var wav = ms.ToArray();
     if (WavSeconds(wav) is not { } seconds) return Error(400, "bad_audio", "Expected a PCM WAV file");
-    state.AddTrialSeconds(user.Id, (int)seconds);
+    state.AddTrialSeconds(user.Id, (int)Math.Ceiling(seconds));
     return Results.Json(new { text = await Recognize(wav) });
 });
 
