@@ -11,6 +11,7 @@
  * (HTTP 402 once it is used up). All state is in memory and gone when the server stops.
  * Start: dotnet run --project stubs/Peltato.StandIn -- --urls http://127.0.0.1:54321
  */
+using System.Buffers.Text;
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net.WebSockets;
@@ -292,10 +293,7 @@ sealed class StandIn
 
     public SocketList Sockets { get; } = new();
 
-    public static string NewToken() => Base64Url(RandomNumberGenerator.GetBytes(32));
-
-    public static string Base64Url(byte[] bytes)
-        => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    public static string NewToken() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
 
     public User? SignUp(string email, string password)
     {
@@ -358,7 +356,7 @@ sealed class StandIn
         lock (_gate)
         {
             if (!_codes.Remove(code, out var entry)) return (null, "flow_state_not_found");
-            var challenge = Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
+            var challenge = Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
             return challenge == entry.Challenge ? (entry.User, null) : (null, "bad_code_verifier");
         }
     }
