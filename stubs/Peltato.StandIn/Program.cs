@@ -413,7 +413,7 @@ sealed class StandIn
         JsonObject? row;
         lock (_gate)
         {
-            row = Guid.TryParse(id, out var key) && _commands.TryGetValue(key, out var r) && (string?)r["user_id"] == userId.ToString() ? r : null;
+            row = OwnRow(userId, id, out _);
             if (row is null) return;
             foreach (var (column, value) in changes)
                 if (column is not ("id" or "user_id")) row[column] = value?.DeepClone();
@@ -426,12 +426,17 @@ sealed class StandIn
         JsonObject? row;
         lock (_gate)
         {
-            if (!Guid.TryParse(id, out var key) || !_commands.TryGetValue(key, out row) || (string?)row["user_id"] != userId.ToString())
-                return;
+            row = OwnRow(userId, id, out var key);
+            if (row is null) return;
             _commands.Remove(key);
         }
         Notify(userId, "commands", "DELETE", row);
     }
+
+    // The caller's own commands row with that id; null for none or another user's. Call under _gate.
+    private JsonObject? OwnRow(Guid userId, string id, out Guid key)
+        => Guid.TryParse(id, out key) && _commands.TryGetValue(key, out var row) && (string?)row["user_id"] == userId.ToString()
+            ? row : null;
 
     public int TrialSecondsUsed(Guid userId)
     {
