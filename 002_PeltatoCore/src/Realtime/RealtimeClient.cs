@@ -145,6 +145,8 @@ public sealed class RealtimeClient : IAsyncDisposable
 
     private async Task ConnectAndReadAsync(CancellationToken ct)
     {
+        // The socket of the previous attempt is done with; release it before its replacement.
+        _ws?.Dispose();
         _ws = new ClientWebSocket();
         await _ws.ConnectAsync(_wsUrl, ct).ConfigureAwait(false);
 
