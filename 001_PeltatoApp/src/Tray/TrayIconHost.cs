@@ -1,9 +1,9 @@
 /*
  * Creates the process's tray icon and attaches a WPF popup control as its menu, routing each popup
  * button event to a callback the caller supplies. Everything is wired in the constructor: popup
- * events go to the action delegates, and the icon image is rendered once as a circular bitmap. Two
- * mouse paths both call onPopupOpening when the popup is shown. ShowBalloon and Dispose act on
- * that same icon instance.
+ * events go to the action delegates, and the icon image is rendered once as a circular bitmap. Both
+ * mouse paths open the popup through ShowTrayPopup, whose TrayPopupOpen event calls onPopupOpening
+ * once. ShowBalloon and Dispose act on that same icon instance.
  */
 using System.Windows;
 using System.Windows.Media;
@@ -62,16 +62,14 @@ public sealed class TrayIconHost : IDisposable
         // process out of Efficiency Mode, which would slow the hotkey and the HUD.
         _icon.ForceCreate(enablesEfficiencyMode: false);
 
-        // onPopupOpening runs before ShowTrayPopup, so whatever the callback changes is already in
-        // place when the popup appears.
+        // ShowTrayPopup raises TrayPopupOpen below, which runs onPopupOpening for this click.
         _icon.TrayLeftMouseDown += (_, _) =>
         {
-            onPopupOpening();
             _icon.ShowTrayPopup(CursorPosition());
         };
-        // Some clicks surface the popup through the native TrayPopupOpen path rather than our
-        // explicit ShowTrayPopup call — cover that too so the opening callback fires regardless
-        // of which path opened the menu.
+        // Some clicks surface the popup through the icon's own PopupActivation rather than our
+        // explicit ShowTrayPopup call; both raise TrayPopupOpen, so the opening callback fires
+        // once whichever path opened the menu.
         _icon.TrayPopupOpen += (_, _) => onPopupOpening();
     }
 
