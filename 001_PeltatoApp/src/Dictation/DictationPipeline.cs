@@ -71,8 +71,8 @@ public sealed class DictationPipeline : IDisposable
     // Telemetry timing state — populated across the hotkey lifecycle and reported on success/error.
     private DateTime _pressAt;
     /// <summary>
-    /// Null until the first accepted press, so a release with no prior press records a duration of
-    /// 0.
+    /// Null until the first accepted press and again after a rejected one, so the release of a
+    /// press without a session does nothing.
     /// </summary>
     private Stopwatch? _recordStopwatch;
     /// <summary>
@@ -196,12 +196,14 @@ public sealed class DictationPipeline : IDisposable
         Log("=== DICTATION PRESS ===");
 
         // This returns before the ID increment and mic start, so a signed-out press neither
-        // records audio nor takes ownership of the HUD.
+        // records audio nor takes ownership of the HUD, and clears the stopwatch so that its
+        // release leaves the sign-in prompt in place.
         if (!_auth.HasSession)
         {
             // Not signed in yet. Surface the HUD and let the user know.
             Log("press while signed out — showing sign-in prompt");
             _hud.ShowState(HudState.SignInRequired, "Sign in to dictate");
+            _recordStopwatch = null;
             return;
         }
 
@@ -335,6 +337,9 @@ public sealed class DictationPipeline : IDisposable
     /// </summary>
     private async void OnDictationRelease()
     {
+        // The press was turned away for want of a session: no mic to stop, nothing to report.
+        if (_recordStopwatch is null) return;
+
         // Snapshot the dictation ID we belong to, then re-read the flags the LL-hook
         // thread wrote for this hold. The command-flavor snapshot and Shift flag
         // are sampled at the same instant so the assist prompt and HUD label
