@@ -56,7 +56,7 @@ public sealed class CommandStore : IDisposable
                     if (string.IsNullOrEmpty(c.Letter)) continue;
                     var ch = char.ToUpperInvariant(c.Letter[0]);
                     if ((ch >= 'A' && ch <= 'Z') || (ch >= '0' && ch <= '9'))
-                        set.Add((int)ch);
+                        set.Add(ch);
                 }
                 return set;
             }
