@@ -101,11 +101,11 @@ public sealed class TrayIconHost : IDisposable
     }
 
     // Renders the source PNG into a square bitmap of the given size, clipped to a circle.
-    private static ImageSource MakeCircularIcon(string baseUri, int size)
+    private static ImageSource MakeCircularIcon(string sourceUri, int size)
     {
         // Must go through WPF's reserved `pack://application:,,,/` scheme so the embedded
         // resource resolves.
-        var source = new BitmapImage(new Uri(baseUri));
+        var source = new BitmapImage(new Uri(sourceUri));
         // Drawing into a DrawingVisual and rendering that to a bitmap bakes the circular clip into
         // the pixels, giving an ordinary image.
         var visual = new System.Windows.Media.DrawingVisual();
